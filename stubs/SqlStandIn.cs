@@ -151,7 +151,7 @@ public class SqlStandIn
 			for (int i = 0; i < names.Count; i++)
 			{
 				w.Write(0); w.Write((short)1);
-				w.Write(types[i].StartsWith("int") ? [0x26, 4] : types[i] == "xml" ? [0xF1, 0] : new byte[] { 0xE7, 0xFF, 0xFF, 0, 0, 0, 0, 0 });
+				w.Write(types[i].StartsWith("int") ? [0x26, 4] : types[i] == "xml" ? [0xF1, 0] : new byte[] { 0xE7, 0xFF, 0xFF, 9, 4, 0xD0, 0, 0x34 });
 				w.Write((byte)names[i].Length); w.Write(Encoding.Unicode.GetBytes(names[i]));
 			}
 			foreach (var r in rows)
