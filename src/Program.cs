@@ -29,7 +29,7 @@ namespace GetXmlOnClient
 			AddARow();
 			GetXMLColumn2();
 			InsertXMLFromClient();
-			
+			UseExecXmlReader();
             FigureX();
 
 
@@ -106,10 +106,11 @@ namespace GetXmlOnClient
 						{
 							conn.Open();
 							SqlDataReader reader = cmd.ExecuteReader();
+							reader.Read();
 							// This shows the runtime type that the plain indexer returns for
 							// column 1.
 							Console.WriteLine( reader[1].GetType() );
-							XmlReader rdr = (XmlReader) reader[1];
+							XmlReader rdr = reader.GetXmlReader(1);
 							string textual = (string) reader[1];
 						}  // using cmd is disposed and closed
 					}  // using conn is disposed and closed
@@ -168,17 +169,16 @@ namespace GetXmlOnClient
                     // case 2 - same as case 1, but inserts no root element
                     using (SqlCommand cmd2 = new SqlCommand("SELECT * FROM pubs..authors FOR XML AUTO", conn))
                     
-                    using (SqlCommand cmd3 = new SqlCommand("SELECT * FROM xmltab", conn))
+                    using (SqlCommand cmd3 = new SqlCommand("SELECT xmlcol FROM xmltab", conn))
                     {
                         conn.Open();
                         XmlReader xr1 = cmd1.ExecuteXmlReader();
-                        XmlReader xr2 = cmd2.ExecuteXmlReader();
-                        XmlReader xr3 = cmd3.ExecuteXmlReader();
-                        
                         // You have to close the reader, before you can close the connection
                         xr1.Close();
+                        XmlReader xr2 = cmd2.ExecuteXmlReader();
                         // The case 2 reader returns a sequence of elements with no single root.
                         xr2.Close();
+                        XmlReader xr3 = cmd3.ExecuteXmlReader();
                         xr3.Close();
                     }  // using are disposed and closed   
                 }  // using conn is disposed and closed
