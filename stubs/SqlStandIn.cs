@@ -177,7 +177,7 @@ public class SqlStandIn
 	static string Xml(string text)
 	{
 		var s = new StringWriter();
-		using (var r = XmlReader.Create(new StringReader(text.TrimStart('\uFEFF')), new XmlReaderSettings { ConformanceLevel = ConformanceLevel.Fragment }))
+		using (var r = XmlReader.Create(new StringReader(text.TrimStart('\uFEFF')), new XmlReaderSettings { ConformanceLevel = ConformanceLevel.Fragment, IgnoreWhitespace = true }))
 		using (var x = XmlWriter.Create(s, new XmlWriterSettings { ConformanceLevel = ConformanceLevel.Fragment, OmitXmlDeclaration = true }))
 			for (r.Read(); !r.EOF;) if (r.NodeType == XmlNodeType.XmlDeclaration) r.Read(); else x.WriteNode(r, false);
 		return s.ToString();
