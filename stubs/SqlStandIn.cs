@@ -119,8 +119,8 @@ public class SqlStandIn
 			var t = Find(m.Groups[1].Value);
 			int id = t.Types.FindIndex(x => x.Contains("identity"));
 			var cols = m.Groups[2].Success ? Columns(t, m.Groups[2].Value) : Enumerable.Range(0, t.Names.Count).Where(i => i != id).ToArray();
-			var vals = Regex.Matches(m.Groups[3].Value, @"'((?:[^']|'')*)'|@\w+|-?\d+|NULL", O)
-				.Select(v => v.Groups[1].Success ? v.Groups[1].Value.Replace("''", "'") : v.Value[0] == '@' ? p[v.Value] : v.Value.Equals("NULL", StringComparison.OrdinalIgnoreCase) ? null : v.Value).ToList();
+			var vals = Regex.Matches(m.Groups[3].Value, @"'((?:[^']|'')*)'|@\w+|-?\d+")
+				.Select(v => v.Groups[1].Success ? v.Groups[1].Value.Replace("''", "'") : v.Value[0] == '@' ? p[v.Value] : v.Value).ToList();
 			if (vals.Count != cols.Length) throw new Exception("Column name or number of supplied values does not match table definition.");
 			var row = new object[t.Names.Count];
 			for (int i = 0; i < cols.Length; i++)
