@@ -119,14 +119,14 @@ public class SqlStandIn
 			var t = Find(m.Groups[1].Value);
 			int id = t.Types.FindIndex(x => x.Contains("identity"));
 			var cols = m.Groups[2].Success ? Columns(t, m.Groups[2].Value) : Enumerable.Range(0, t.Names.Count).Where(i => i != id).ToArray();
-			var vals = Regex.Matches(m.Groups[3].Value, @"'((?:[^']|'')*)'|@\w+|-?\d+")
-				.Select(v => v.Groups[1].Success ? v.Groups[1].Value.Replace("''", "'") : v.Value[0] == '@' ? p[v.Value] : v.Value).ToList();
+			var vals = Regex.Matches(m.Groups[3].Value, @"'((?:[^']|'')*)'|@\w+")
+				.Select(v => v.Groups[1].Success ? v.Groups[1].Value.Replace("''", "'") : p[v.Value]).ToList();
 			if (vals.Count != cols.Length) throw new Exception("Column name or number of supplied values does not match table definition.");
 			var row = new object[t.Names.Count];
 			for (int i = 0; i < cols.Length; i++)
 			{
-				string type = t.Types[cols[i]], v = vals[i]?.ToString();
-				row[cols[i]] = v == null ? null : type == "xml" ? Xml(v) : type.StartsWith("int") ? int.Parse(v) : v;
+				string v = vals[i]?.ToString();
+				row[cols[i]] = v == null ? null : t.Types[cols[i]] == "xml" ? Xml(v) : v;
 			}
 			if (id >= 0) row[id] = t.Next++;
 			t.Rows.Add(row);
