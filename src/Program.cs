@@ -85,7 +85,7 @@ namespace GetXmlOnClient
 						cmd.Parameters.Add("@x", SqlDbType.Xml);
 
 						// Get an XmlReader object to the document
-						XmlReader myReader = XmlReader.Create("somexml.xml");
+						using XmlReader myReader = XmlReader.Create("somexml.xml");
 
 						// Set the parameter value
 						// The XmlReader is wrapped in a SqlXml object for this purpose.
