@@ -128,7 +128,7 @@ namespace GetXmlOnClient
 
 					using (SqlCommand cmd1 = new SqlCommand(insertString, conn))
                    
-					using (SqlCommand cmd2 = new SqlCommand(" insert_xml", conn))
+					using (SqlCommand cmd2 = new SqlCommand("insert_xml", conn))
 					{
 
 						string mydoc = "<somedoc/>";
