@@ -74,7 +74,7 @@ public class SqlStandIn
 		if (type == 1) return Exec(Encoding.Unicode.GetString(r.ReadBytes(m.Length)), new(), w);
 		if (type != 3) throw new Exception("Request type not supported: " + type);
 		int len = r.ReadUInt16();
-		string proc = len == 0xFFFF ? "#" + r.ReadUInt16() : Encoding.Unicode.GetString(r.ReadBytes(len * 2)).Trim();
+		string proc = len == 0xFFFF ? "#" + r.ReadUInt16() : Encoding.Unicode.GetString(r.ReadBytes(len * 2));
 		r.ReadUInt16();
 		var ps = new List<(string Name, object Value)>();
 		while (r.BaseStream.Position < m.Length)
