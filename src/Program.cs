@@ -30,7 +30,7 @@ namespace GetXmlOnClient
 			GetXMLColumn2();
 			InsertXMLFromClient();
 			UseExecXmlReader();
-            FigureX();
+            UseProviderSpecificTypes();
 
 
 		}
@@ -185,7 +185,7 @@ namespace GetXmlOnClient
 
         }
 
-        private static void FigureX()
+        private static void UseProviderSpecificTypes()
         {
             // The connection is created outside the using statement, but the using (conn) below
             // still disposes it.
@@ -212,7 +212,7 @@ namespace GetXmlOnClient
 
 		private static string GetConnectStringFromConfigFile()
 		{
-			// Every method except FigureX connects through this string to the xmldb database on
+			// Every method except UseProviderSpecificTypes connects through this string to the xmldb database on
 			// the local server.
 			return "server=.;integrated security=true;database=xmldb";
 		}

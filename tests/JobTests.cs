@@ -35,5 +35,5 @@ public class JobTests
 
 	[Fact] public void UseExecXmlReaderRunsItsThreeCommands() => Run("UseExecXmlReader");
 
-	[Fact] public void FigureXPrintsTheSqlXmlType() => Assert.Equal(["System.Data.SqlTypes.SqlXml", "System.Data.SqlTypes.SqlXml"], Run("FigureX"));
+	[Fact] public void UseProviderSpecificTypesPrintsTheSqlXmlType() => Assert.Equal(["System.Data.SqlTypes.SqlXml", "System.Data.SqlTypes.SqlXml"], Run("UseProviderSpecificTypes"));
 }
