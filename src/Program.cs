@@ -59,8 +59,8 @@ namespace GetXmlOnClient
 							// Ordinal 1 comes from "select *", so this depends on the table's
 							// column order, and that column must be of type xml or GetSqlXml
 							// throws.
-							SqlXml xmlReader = reader.GetSqlXml(1);
-							XmlReader myReader = xmlReader.CreateReader();
+							SqlXml sqlXml = reader.GetSqlXml(1);
+							XmlReader myReader = sqlXml.CreateReader();
 							// Read() moves the reader off its initial state onto the first node;
 							// without it ReadOuterXml() returns an empty string.
 							myReader.Read();
